@@ -101,7 +101,7 @@ namespace IntegrityCheckTool
 
         private static bool ExecuteCheck(string targetPath, string[] excludes)
         {
-            var rootDir = $"{Path.GetDirectoryName(targetPath)}{Path.DirectorySeparatorChar}";
+            var rootDir = $"{Path.GetDirectoryName(Path.GetFullPath(targetPath))}{Path.DirectorySeparatorChar}";
 
             var integrityContext = IntegrityCheck.Context.CreateFromFile(targetPath, excludes);
             Trace.TraceInformation($"Data source: {targetPath}");
