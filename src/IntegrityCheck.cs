@@ -97,7 +97,7 @@ namespace IntegrityCheckTool
             foreach (var file in Directory.EnumerateFiles(context.TargetDir, "*", SearchOption.AllDirectories))
             {
                 var relativePath = Path.GetRelativePath(context.TargetDir, file);
-                if (!listed.Contains(Path.GetFullPath(file)) && !context.IsExcluded(relativePath))
+                if (!listed.Contains(file) && !context.IsExcluded(relativePath))
                     result.Unexpected.Add(relativePath);
             }
 
