@@ -101,9 +101,9 @@ namespace IntegrityCheckTool
 
         private static bool ExecuteCheck(string targetPath, string[] excludes)
         {
-            var rootDir = $"{Path.GetDirectoryName(Path.GetFullPath(targetPath))}{Path.DirectorySeparatorChar}";
-
             var integrityContext = IntegrityCheck.Context.CreateFromFile(targetPath, excludes);
+            var rootDir = $"{integrityContext.TargetDir}{Path.DirectorySeparatorChar}";
+
             Trace.TraceInformation($"Data source: {targetPath}");
             Trace.TraceInformation($" Target dir: {rootDir}");
             Trace.TraceInformation($"   Excludes: {string.Join(", ", integrityContext.ExcludePatterns)}{Environment.NewLine}");
