@@ -17,10 +17,18 @@ namespace IntegrityCheckTool
     {
         public sealed class Context
         {
+            private readonly Regex[] excludeMasks;
+
+            /// <summary>
+            /// Masks use '*' for any run of characters and '?' for one; case and '/' or '\' do not matter.
+            /// </summary>
             private Context(string targetDir, string[] excludePatterns)
             {
                 TargetDir = targetDir;
                 ExcludePatterns = excludePatterns;
+                excludeMasks = excludePatterns
+                    .Select(mask => new Regex("^" + Regex.Escape(mask.Replace('\\', '/')).Replace(@"\*", ".*").Replace(@"\?", ".") + "$", RegexOptions.IgnoreCase))
+                    .ToArray();
             }
 
             public string TargetDir { get; }
@@ -39,15 +47,9 @@ namespace IntegrityCheckTool
                 return new Context(Path.GetDirectoryName(fullPath), patterns);
             }
 
-            /// <summary>
-            /// Masks use '*' for any run of characters and '?' for one; case and '/' or '\' do not matter.
-            /// </summary>
             public bool IsExcluded(string relativePath)
             {
-                return ExcludePatterns.Any(mask => Regex.IsMatch(
-                    relativePath.Replace('\\', '/'),
-                    "^" + Regex.Escape(mask.Replace('\\', '/')).Replace(@"\*", ".*").Replace(@"\?", ".") + "$",
-                    RegexOptions.IgnoreCase));
+                return excludeMasks.Any(mask => mask.IsMatch(relativePath.Replace('\\', '/')));
             }
         }
 
