@@ -94,6 +94,18 @@ namespace IntegrityCheckTool
             {
                 Trace.TraceError(e.Message);
             }
+            catch (InvalidDataException e)
+            {
+                Trace.TraceError(e.Message);
+            }
+            catch (DirectoryNotFoundException e)
+            {
+                Trace.TraceError(e.Message);
+            }
+            catch (UnauthorizedAccessException e)
+            {
+                Trace.TraceError(e.Message);
+            }
 
             return (int)result;
         }

@@ -119,6 +119,11 @@ namespace IntegrityCheckTool.Tests
             Assert.Contains("not found", notFound.Err);
             Assert.Equal(ErrorExitCode, notFound.ExitCode);
 
+            File.WriteAllText(Path.Combine(folder, ".catalog.integrity.csv"), "Path;Bytes;Version;Hash\n");
+            var badHeader = Run(CatalogOption);
+            Assert.Contains("Unexpected header name: 'Bytes'", badHeader.Err);
+            Assert.Equal(ErrorExitCode, badHeader.ExitCode);
+
             WriteCatalog("a.txt;5;;not Base64", Line("sub/b.txt", ""));
             var badHash = Run(CatalogOption);
             Assert.Contains("Unexpected error while parsing data", badHash.Err);
