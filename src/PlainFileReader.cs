@@ -36,7 +36,7 @@ namespace IntegrityCheckTool
         public IEnumerable<T> Read(string path, Func<Dictionary<string, string>, T> factory)
         {
             var fields = new Dictionary<string, string>();
-            Dictionary<string, int> headersMap = null;
+            var headersMap = explicitHeaders ? null : GetHeadersOrder(headers);
             var result = new List<T>();
 
             foreach (var line in File.ReadLines(path))
