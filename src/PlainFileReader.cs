@@ -48,7 +48,7 @@ namespace IntegrityCheckTool
                 var splitted = line.Split(new[] { delimiter }, StringSplitOptions.None);
                 if (headersMap is null)
                 {
-                    headersMap = GetHeadersOrder(explicitHeaders ? splitted : headers);
+                    headersMap = GetHeadersOrder(splitted);
                 }
                 // Empty line at end of file gives one empty ("") entry in array - do not process it as is.
                 else if(splitted.Length == headers.Length)  
