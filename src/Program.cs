@@ -13,7 +13,7 @@ namespace IntegrityCheckTool
             Failed = 1
         }
 
-        private static class IntegrityFileFiledNames
+        private static class IntegrityFileFieldNames
         {
             public const string Path = "Path";
             public const string Size = "Size";
@@ -127,17 +127,17 @@ namespace IntegrityCheckTool
             var reader = new PlainFileReader<FileIntegrityInfo>(explicitHeaders: true, delimiter: ";", "#",
                 new[]
                 {
-                    IntegrityFileFiledNames.Path,
-                    IntegrityFileFiledNames.Size,
-                    IntegrityFileFiledNames.Version,
-                    IntegrityFileFiledNames.Hash
+                    IntegrityFileFieldNames.Path,
+                    IntegrityFileFieldNames.Size,
+                    IntegrityFileFieldNames.Version,
+                    IntegrityFileFieldNames.Hash
                 });
             var integrityInfoContent = reader.Read(targetPath, record =>
             {
-                var path = Path.Combine(rootDir, record[IntegrityFileFiledNames.Path]);
-                var size = int.TryParse(record[IntegrityFileFiledNames.Size], out var size2) ? size2 : 0;
-                var version = record[IntegrityFileFiledNames.Version];
-                var hashBase64String = record[IntegrityFileFiledNames.Hash];
+                var path = Path.Combine(rootDir, record[IntegrityFileFieldNames.Path]);
+                var size = int.TryParse(record[IntegrityFileFieldNames.Size], out var size2) ? size2 : 0;
+                var version = record[IntegrityFileFieldNames.Version];
+                var hashBase64String = record[IntegrityFileFieldNames.Hash];
                 return new FileIntegrityInfo(path, size, version, Convert.FromBase64String(hashBase64String));
             });
 
