@@ -34,7 +34,7 @@ namespace IntegrityCheckTool
         {
             bool showHelp = args.Length == 0;
             string targetPath = null;
-            string serverUri = null;
+            string serverHost = null;
             bool showSystemInfo = false;
             string[] excludesPatterns = null;
 
@@ -43,7 +43,7 @@ namespace IntegrityCheckTool
                 { "Usage:" },
                 { "c=", "Check folder integrity. {FILE} - path to file with verification data located in target folder. If the parameter value contains spaces, it must be enclosed in double quotes. Example: -c=\"%programfiles%\\BRAND_NAME\\RMS\\Front.Net\\.catalog.integrity.csv\". Required.", v => targetPath = v },
                 { "i|info", "Show system information. Optional.", v => showSystemInfo = v != null },
-                { "p|ping=", "Server {Host} for ping with MTU 1472. Optional.", v => serverUri = v },
+                { "p|ping=", "Server {Host} for ping with MTU 1472. Optional.", v => serverHost = v },
                 { "e|excludes:", "Semicolon separated list of file path masks to skip when reading target directory content. Optional.", v => excludesPatterns = v?.Split(new [] { ';' }, StringSplitOptions.RemoveEmptyEntries) },
                 { "h|?|help", "how this message and exit", v => showHelp = v != null },
             };
@@ -77,7 +77,7 @@ namespace IntegrityCheckTool
 
                 if (showSystemInfo)
                 {
-                    Trace.TraceInformation(HardwareInfo.Get(serverUri));
+                    Trace.TraceInformation(HardwareInfo.Get(serverHost));
                 }
 
                 result = ExecuteCheck(targetPath, excludesPatterns) ? ToolExitCode.Success : ToolExitCode.Failed;
@@ -135,7 +135,7 @@ namespace IntegrityCheckTool
             var integrityInfoContent = reader.Read(targetPath, record =>
             {
                 var path = Path.Combine(rootDir, record[IntegrityFileFieldNames.Path]);
-                var size = int.TryParse(record[IntegrityFileFieldNames.Size], out var size2) ? size2 : 0;
+                var size = int.TryParse(record[IntegrityFileFieldNames.Size], out var parsedSize) ? parsedSize : 0;
                 var version = record[IntegrityFileFieldNames.Version];
                 var hashBase64String = record[IntegrityFileFieldNames.Hash];
                 return new FileIntegrityInfo(path, size, version, Convert.FromBase64String(hashBase64String));
