@@ -27,7 +27,7 @@ namespace IntegrityCheckTool
             int curYear = DateTime.Today.Year;
 
             var dateStr = startYear < curYear ? $"{startYear}-{curYear}" : $"{curYear}";
-            return $"{"©"} {dateStr} Brarovo software, inc.";
+            return $"© {dateStr} Brarovo software, inc.";
         }
 
         public static int Main(string[] args)
